@@ -23,7 +23,7 @@ namespace LANDARA
         private bool _isNavigating;
         private GCHandle deviceFoundCB;
         private bool deviceFoundCBInit;
-        private IDictionary<string, string> _dictionary = new Dictionary<string, string>();
+        private IDictionary<string, string> _linkLocalAddresses = new Dictionary<string, string>();
 
         public MainWindow()
         {
@@ -31,7 +31,7 @@ namespace LANDARA
             if (!IsAdministrator())
             {
                 InitializeComponent();
-                _dictionary.Clear();
+                _linkLocalAddresses.Clear();
                 InitializeBrowser();
                 control.Height = 0;
                 control.Visibility = Visibility.Collapsed;
@@ -209,7 +209,7 @@ namespace LANDARA
         {
             string up_if;
             int llcount = 0;
-            _dictionary.Clear();
+            _linkLocalAddresses.Clear();
             try
             {
                 foreach (var networkInterface in NetworkInterface.GetAllNetworkInterfaces())
@@ -240,7 +240,7 @@ namespace LANDARA
                                     string ip = mc[i].Value;
                                     if (ip.Contains("169.254.55."))
                                     {
-                                        if (_dictionary.TryAdd(up_if, ip))
+                                        if (_linkLocalAddresses.TryAdd(up_if, ip))
                                             llcount++;
                                     }
                                 }
@@ -280,9 +280,9 @@ namespace LANDARA
                         up_if = networkInterface.Name.Replace("\"", string.Empty);
                         if (startUp)
                         {
-                            if (!_dictionary.ContainsKey(up_if))
+                            if (!_linkLocalAddresses.ContainsKey(up_if))
                             {
-                                _dictionary.Add(up_if,
+                                _linkLocalAddresses.Add(up_if,
                                     randomLinkLocal());
                                 string dhcpenable =
                                     "C:\\Windows\\System32\\netsh.exe interface ipv4 set interface interface=\"" +
@@ -290,7 +290,7 @@ namespace LANDARA
                                     "\"  dhcpstaticipcoexistence=enabled";
                                 string addaddress = "C:\\Windows\\System32\\netsh.exe interface ipv4 add address \"" +
                                                     up_if +
-                                                    "\" " + _dictionary[up_if] + " 255.255.0.0";
+                                                    "\" " + _linkLocalAddresses[up_if] + " 255.255.0.0";
                                 outputFile.WriteLine(dhcpenable);
                                 outputFile.WriteLine(addaddress);
                                 RunCmd = true;
@@ -298,12 +298,12 @@ namespace LANDARA
                         }
                         else
                         {
-                            if (_dictionary.ContainsKey(up_if))
+                            if (_linkLocalAddresses.ContainsKey(up_if))
                             {
                                 string deladdress =
                                     "C:\\Windows\\System32\\netsh.exe interface ipv4 del address \"" + up_if +
                                     "\" " +
-                                    _dictionary[up_if] + " 255.255.0.0";
+                                    _linkLocalAddresses[up_if] + " 255.255.0.0";
                                 outputFile.WriteLine(deladdress);
                                 RunCmd = true;
                             }
@@ -318,7 +318,7 @@ namespace LANDARA
 
             if (RunCmd)
             {
-                Process processMusic = new Process();
+                Process process = new Process();
                 ProcessStartInfo startInfo = new ProcessStartInfo("cmd.exe", "/c " + FileName);
                 startInfo.UseShellExecute = true;
                 startInfo.CreateNoWindow = true;
@@ -327,10 +327,10 @@ namespace LANDARA
                 startInfo.Verb = "RunAs";
                 try
                 {
-                    processMusic.StartInfo = startInfo;
-                    processMusic.Start();
-                    processMusic.WaitForExit(10000);
-                    processMusic.Close();
+                    process.StartInfo = startInfo;
+                    process.Start();
+                    process.WaitForExit(10000);
+                    process.Close();
                 }
                 catch (Exception)
                 {
@@ -354,7 +354,7 @@ namespace LANDARA
             {
                 ret = 0;
             }
-            Process processMusic = new Process();
+            Process process = new Process();
                 ProcessStartInfo startInfo = new ProcessStartInfo("RenlaTor.exe", " " + startUp.ToString());
                 startInfo.UseShellExecute = true;
                 startInfo.CreateNoWindow = true;
@@ -363,10 +363,10 @@ namespace LANDARA
                 startInfo.Verb = "RunAs";
                 try
                 {
-                    processMusic.StartInfo = startInfo;
-                    processMusic.Start();
-                    processMusic.WaitForExit(10000);
-                    processMusic.Close();
+                    process.StartInfo = startInfo;
+                    process.Start();
+                    process.WaitForExit(10000);
+                    process.Close();
                 }
                 catch (Exception)
                 {
@@ -685,7 +685,7 @@ namespace LANDARA
                 CallingConvention = CallingConvention.StdCall,
                 CharSet = CharSet.Unicode,
                 EntryPoint = "FreeString")]
-            public static extern void FreeString(IntPtr pCallBack);
+            public static extern void FreeString(IntPtr pString);
         }
     }
 

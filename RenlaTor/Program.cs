@@ -12,20 +12,20 @@ namespace RenlaTor
 {
     class Program
     {
-        private static IDictionary<string, string> _dictionary = new Dictionary<string, string>();
+        private static IDictionary<string, string> _linkLocalAddresses = new Dictionary<string, string>();
         static void Main(string[] args)
         {
             if (args.Length > 0)
             {
-                string v = args[0];
-                _dictionary.Clear();
+                string state = args[0];
+                _linkLocalAddresses.Clear();
                 // FindLLaddress is also run again inside runNetShCmds, so this first pass only
                 // repeats the same scan.
                 FindLLaddress();
 
                 // Any first argument containing "True", which is case-sensitive, enables; every
                 // other value disables. With no arguments nothing is done.
-                if (v.Contains("True"))
+                if (state.Contains("True"))
                 {
                     Console.WriteLine("Enabling Link Local");
                     runNetShCmds(true);
@@ -43,7 +43,7 @@ namespace RenlaTor
             // command line, and a quote inside the name would end that argument early.
             return name == null ? name : name.Replace("\"", "");
         }
-        private static int addInterface(String interfacename, String ipaddress)
+        private static int addAddress(String interfacename, String ipaddress)
         {
             int ret = 0;
             try {
@@ -86,7 +86,7 @@ namespace RenlaTor
             }
             return ret;
         }
-        private static int delInterface(String interfacename, String ipaddress)
+        private static int delAddress(String interfacename, String ipaddress)
         {
             int ret = 0;
             try
@@ -136,7 +136,7 @@ namespace RenlaTor
         private static bool isIpaddressUsed(String ipaddress)
         {
             bool ret = false;
-            foreach (KeyValuePair<string, string> entry in _dictionary.ToList())
+            foreach (KeyValuePair<string, string> entry in _linkLocalAddresses.ToList())
             {
                 string temp = entry.Value;
                 if (ipaddress.Equals(temp))
@@ -202,7 +202,7 @@ namespace RenlaTor
                     {
                         found = false;
 
-                        if (!_dictionary.ContainsKey(interfacename))
+                        if (!_linkLocalAddresses.ContainsKey(interfacename))
                         {
                             for (int x = 0; x < 10; x++)
                             {
@@ -213,18 +213,18 @@ namespace RenlaTor
                                 String ipaddress = randomLinkLocal(cnt + x);
                                 if (isIpaddressUsed(ipaddress) == false)
                                 {
-                                    if (addInterface(interfacename, ipaddress) == 1)
+                                    if (addAddress(interfacename, ipaddress) == 1)
                                     {
                                         // The dictionary doubles as the record of what this run
                                         // has added, so the failure path below can remove every
                                         // address it applied before giving up.
-                                        _dictionary.Add(interfacename, ipaddress);
+                                        _linkLocalAddresses.Add(interfacename, ipaddress);
                                         cnt++;
                                         found = true;
                                         break;
                                     }
                                     else
-                                        delInterface(interfacename, ipaddress);
+                                        delAddress(interfacename, ipaddress);
                                 }
                             }
                             // If all ten candidates on one adapter fail, every address in the
@@ -233,12 +233,12 @@ namespace RenlaTor
                             // adapters.
                             if (found == false)
                             {
-                                foreach (KeyValuePair<string, string> entry in _dictionary.ToList())
+                                foreach (KeyValuePair<string, string> entry in _linkLocalAddresses.ToList())
                                 {
                                     string ipaddressval = entry.Value;
                                     string key = entry.Key;
-                                    delInterface(key, ipaddressval);
-                                    _dictionary.Remove(key);
+                                    delAddress(key, ipaddressval);
+                                    _linkLocalAddresses.Remove(key);
                                 }
                                 return 0;
                             }
@@ -248,7 +248,7 @@ namespace RenlaTor
                     else
                     {
                         found = false;
-                        if (_dictionary.ContainsKey(interfacename))
+                        if (_linkLocalAddresses.ContainsKey(interfacename))
                         {
 
                             // The dictionary value is read again on each pass, so every retry
@@ -256,10 +256,10 @@ namespace RenlaTor
                             // method gives up.
                             for (int x = 0; x < 10; x++)
                             {
-                                string ipaddressval = _dictionary[interfacename];
-                                if (delInterface(interfacename, ipaddressval) == 1)
+                                string ipaddressval = _linkLocalAddresses[interfacename];
+                                if (delAddress(interfacename, ipaddressval) == 1)
                                 {
-                                    _dictionary.Remove(interfacename);
+                                    _linkLocalAddresses.Remove(interfacename);
                                     found = true;
                                     break;
                                 }
@@ -302,15 +302,15 @@ namespace RenlaTor
 
                         if (startUp == true)
                         {
-                            if (!_dictionary.ContainsKey(interfacename))
+                            if (!_linkLocalAddresses.ContainsKey(interfacename))
                             {
                                 String ipaddress = randomLinkLocal(cnt);
 
 
-                                _dictionary.Add(interfacename, ipaddress);
+                                _linkLocalAddresses.Add(interfacename, ipaddress);
 
                                 var netsh = @"C:\Windows\System32\netsh.exe interface ipv4 set interface interface=""" + safeName(interfacename) + @"""  dhcpstaticipcoexistence=enabled";
-                                var args = @"C:\Windows\System32\netsh.exe interface ipv4 add address """ + safeName(interfacename) + @""" " + _dictionary[interfacename] + " 255.255.0.0";
+                                var args = @"C:\Windows\System32\netsh.exe interface ipv4 add address """ + safeName(interfacename) + @""" " + _linkLocalAddresses[interfacename] + " 255.255.0.0";
                                 streamWriter.WriteLine(netsh);
                                 streamWriter.WriteLine(args);
                                 runFile = true;
@@ -320,9 +320,9 @@ namespace RenlaTor
                         }
                         else
                         {
-                            if (_dictionary.ContainsKey(interfacename))
+                            if (_linkLocalAddresses.ContainsKey(interfacename))
                             {
-                                var args = @"C:\Windows\System32\netsh.exe interface ipv4 del address """ + safeName(interfacename) + @""" " + _dictionary[interfacename] + " 255.255.0.0";
+                                var args = @"C:\Windows\System32\netsh.exe interface ipv4 del address """ + safeName(interfacename) + @""" " + _linkLocalAddresses[interfacename] + " 255.255.0.0";
                                 streamWriter.WriteLine(args);
                                 runFile = true;
                                 Console.WriteLine("del: " + args);
@@ -379,7 +379,7 @@ namespace RenlaTor
             int ret = 0;
             // The map is rebuilt from scratch on every call, so it reflects only adapters that are
             // up at the time of the scan.
-            _dictionary.Clear();
+            _linkLocalAddresses.Clear();
             try
             {
                 foreach (NetworkInterface checkInterface in NetworkInterface.GetAllNetworkInterfaces())
@@ -411,9 +411,9 @@ namespace RenlaTor
                                         // Only the first matching address per adapter is kept,
                                         // because the dictionary holds one address per adapter
                                         // name.
-                                        if (address.Contains("169.254.55.")&&!_dictionary.ContainsKey(intName))
+                                        if (address.Contains("169.254.55.")&&!_linkLocalAddresses.ContainsKey(intName))
                                         {
-                                            _dictionary.Add(intName, address);
+                                            _linkLocalAddresses.Add(intName, address);
                                             ret++;
                                         }
                                     }
