@@ -229,7 +229,6 @@ namespace LANDARA
                         // 169.254.55.57
                         if (output.Contains("169.254.55."))
                         {
-                            output.IndexOf("169.254.55.");
                             Regex regex = new Regex(@"\b\d{1,3}\.\d{1,3}\.\d{1,3}\.\d{1,3}\b");
 
                             MatchCollection mc = regex.Matches(output);
@@ -393,12 +392,7 @@ namespace LANDARA
 
         public static bool IsAdministrator()
         {
-            bool r = false;
-            if (UacHelper.IsProcessElevated)
-            {
-                r = true;
-            }
-            return r;
+            return UacHelper.IsProcessElevated;
         }
 
         private void SelectFile(string msg)
@@ -634,8 +628,6 @@ namespace LANDARA
                 Application.Current.MainWindow.Height = 0;
 
                 WindowStartupLocation = WindowStartupLocation.CenterScreen;
-                var initialTop = Top;
-                var initialHeight = Height;
                 Application.Current.MainWindow.Top = (SystemParameters.PrimaryScreenHeight - Application.Current.MainWindow.Height) / 2.0;
                 Application.Current.MainWindow.Left = (SystemParameters.PrimaryScreenWidth - Application.Current.MainWindow.Width) / 2.0;
 
@@ -650,8 +642,6 @@ namespace LANDARA
             Application.Current.MainWindow.MinWidth = Application.Current.MainWindow.Width;
 
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            var top = Top;
-            var height = Height;
             Application.Current.MainWindow.Top = (SystemParameters.PrimaryScreenHeight - Application.Current.MainWindow.Height) / 2.0;
             Application.Current.MainWindow.Left = (SystemParameters.PrimaryScreenWidth - Application.Current.MainWindow.Width) / 2.0;
         }
