@@ -1,4 +1,3 @@
-using RenlaTor;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -80,7 +79,7 @@ namespace RenlaTor
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 ret = 0;
             }
@@ -123,7 +122,7 @@ namespace RenlaTor
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 ret = 0;
             }
@@ -138,8 +137,7 @@ namespace RenlaTor
             bool ret = false;
             foreach (KeyValuePair<string, string> entry in _linkLocalAddresses.ToList())
             {
-                string temp = entry.Value;
-                if (ipaddress.Equals(temp))
+                if (ipaddress.Equals(entry.Value))
                 {
                     ret = true;
                     break;
@@ -170,7 +168,7 @@ namespace RenlaTor
                     }
                     p.Close();
             }
-            catch (Exception e)
+            catch (Exception)
             {
             
             }
@@ -235,10 +233,8 @@ namespace RenlaTor
                             {
                                 foreach (KeyValuePair<string, string> entry in _linkLocalAddresses.ToList())
                                 {
-                                    string ipaddressval = entry.Value;
-                                    string key = entry.Key;
-                                    delAddress(key, ipaddressval);
-                                    _linkLocalAddresses.Remove(key);
+                                    delAddress(entry.Key, entry.Value);
+                                    _linkLocalAddresses.Remove(entry.Key);
                                 }
                                 return 0;
                             }
@@ -352,7 +348,7 @@ namespace RenlaTor
                     Console.WriteLine("results: " + result);
                     process.Close();
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     ret = 0;
                     if (startUp == false)
@@ -425,7 +421,7 @@ namespace RenlaTor
                 }
 
             }
-            catch (Exception e)
+            catch (Exception)
             {
 
             }
