@@ -117,15 +117,19 @@ namespace RenlaTor.Tests
         }
 
         [Fact]
-        public void EnableRemovesEveryAddressWhenAnAdapterTakesNone()
+        public void EnableRemovesWhatItAddedWhenAnAdapterTakesNone()
         {
-            // The quote is stripped from the name given to netsh, which then finds no such adapter.
-            Adapters("va", "q\"b");
+            // A peer comes before its adapter, so vb and vc take an address before q"b, whose
+            // quote is stripped from the name given to netsh, which then finds no such adapter.
+            Adapters("va", "vb");
+            Adapters("q\"b", "vc");
             Address("va", "169.254.55.200/16");
 
             RenlaTor("True");
 
-            Assert.Empty(Addresses("va"));
+            Assert.Equal(new[] { "169.254.55.200/16" }, Addresses("va"));
+            Assert.Empty(Addresses("vb"));
+            Assert.Empty(Addresses("vc"));
             Assert.Empty(Addresses("q\"b"));
         }
     }

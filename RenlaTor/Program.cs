@@ -177,13 +177,14 @@ namespace RenlaTor
         private static int runNetShCmds(Boolean startUp)
         {
             // The return value follows the requested state: 1 for enable, 0 for disable, unless a
-            // failure path returns the opposite early.
+            // failure path gives the opposite.
             int ret = 1;
             if (startUp == false)
                 ret = 0;
 
             int cnt = 0;
             Boolean found = false;
+            IDictionary<string, string> addedAddresses = new Dictionary<string, string>();
             // Rebuilding the map of existing 169.254.55.x addresses first means adapters that
             // already have one are skipped on enable and are the only ones touched on disable.
             FindLLaddress();
@@ -213,10 +214,11 @@ namespace RenlaTor
                                 {
                                     if (addAddress(interfacename, ipaddress) == 1)
                                     {
-                                        // The dictionary doubles as the record of what this run
-                                        // has added, so the failure path below can remove every
-                                        // address it applied before giving up.
+                                        // What this run has added is recorded apart, so the
+                                        // failure path below can remove every address it applied
+                                        // before giving up.
                                         _linkLocalAddresses.Add(interfacename, ipaddress);
+                                        addedAddresses.Add(interfacename, ipaddress);
                                         cnt++;
                                         found = true;
                                         break;
@@ -225,13 +227,13 @@ namespace RenlaTor
                                         delAddress(interfacename, ipaddress);
                                 }
                             }
-                            // If all ten candidates on one adapter fail, every address in the
-                            // dictionary is removed, including ones found on adapters before this
-                            // run, and the method returns 0 without visiting the remaining
+                            // If all ten candidates on one adapter fail, every address this run
+                            // added is removed, while ones found on adapters before this run
+                            // stay, and the method returns 0 without visiting the remaining
                             // adapters.
                             if (found == false)
                             {
-                                foreach (KeyValuePair<string, string> entry in _linkLocalAddresses.ToList())
+                                foreach (KeyValuePair<string, string> entry in addedAddresses)
                                 {
                                     delAddress(entry.Key, entry.Value);
                                     _linkLocalAddresses.Remove(entry.Key);
@@ -260,10 +262,10 @@ namespace RenlaTor
                                     break;
                                 }
                             }
-                            // Returning 1 on a failed removal stops the walk over adapters, so
-                            // later adapters keep their link-local address.
+                            // A failed removal makes the method return 1, after the walk has
+                            // gone on to the later adapters.
                             if (found == false)
-                                return 1;
+                                ret = 1;
 
                         }
                     }
