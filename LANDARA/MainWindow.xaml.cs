@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Text;
@@ -205,6 +206,7 @@ namespace LANDARA
             return String.Format("169.254.55.{0}", random.Next(2, 255));
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private int FindLLaddress()
         {
             string up_if;
@@ -436,12 +438,14 @@ namespace LANDARA
             {
                 if (!msg.Contains(@"/debug"))
                 {
-                    new Thread(() =>
+                    Thread selectThread = new Thread(() =>
                     {
                         SelectFile(msg);
                         return;
                     })
-                    { IsBackground = true }.Start();
+                    { IsBackground = true };
+                    selectThread.SetApartmentState(ApartmentState.STA);
+                    selectThread.Start();
                     return;
                 }
             }
@@ -506,9 +510,9 @@ namespace LANDARA
                 }
 
                 IntPtr response = Server.Handle(Encoding.UTF8.GetBytes(msg));
-                var pMsg = Marshal.PtrToStringAnsi(response);
+                var pMsg = Marshal.PtrToStringUTF8(response);
                 Server.FreeString(response);
-                if (pMsg.Length != 0)
+                if (!string.IsNullOrEmpty(pMsg))
                     SendMsg(pMsg);
                 return;
             })
@@ -561,14 +565,14 @@ namespace LANDARA
         private async void InitializeBrowser()
         {
             Server.Log(System.Text.Encoding.UTF8.GetBytes("InitBrowser"));
-            var op = new CoreWebView2EnvironmentOptions("--disable-web-security");
+            var op = new CoreWebView2EnvironmentOptions();
 
-            var env = CoreWebView2Environment.CreateAsync(null,
+            var env = await CoreWebView2Environment.CreateAsync(null,
                                                             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"/Elnenix CCT",
                                                             op);
 
 
-            await webView.EnsureCoreWebView2Async(env.Result);
+            await webView.EnsureCoreWebView2Async(env);
 
             webView.CoreWebView2.WebMessageReceived += HandleReq;
             webView.CoreWebView2.NewWindowRequested += Configure;
@@ -580,7 +584,7 @@ namespace LANDARA
 
            
             StartDiscovery();
-            await configure.EnsureCoreWebView2Async(env.Result);
+            await configure.EnsureCoreWebView2Async(env);
 
         }
 
@@ -588,6 +592,7 @@ namespace LANDARA
         {
             webView.Visibility = Visibility.Hidden;
             configure.Visibility = Visibility.Visible;
+            configure.CoreWebView2.WebMessageReceived -= HandleConfigCall;
             configure.CoreWebView2.WebMessageReceived += HandleConfigCall;
             e.NewWindow = configure.CoreWebView2;
             ShowConfigure();
